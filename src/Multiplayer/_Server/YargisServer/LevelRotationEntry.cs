@@ -46,7 +46,7 @@ namespace YargisServer
                 file = new LoadableFile(file);
 
             var entry = new LevelRotationEntry(file);
-            var level = Level.Load(file);
+            var level = Yargis.Level.Load(file);
             //don't use the level rules... they're whatever was last set.
             entry.Rules = new GameRules(level.Rules);
             return entry;
