@@ -13,14 +13,12 @@ using YargisServer;
 /// </summary>
 internal sealed class CloudWatchReporter
 {
-    private readonly AmazonCloudWatchClient client;
     private readonly string instanceId;
     private DateTime lastReport = DateTime.MinValue;
 
     public CloudWatchReporter()
     {
         ServerSettings settings = Game.GetSettings();
-        client = new AmazonCloudWatchClient(settings.AWSAppID, settings.AWSAppSecret, RegionEndpoint.GetBySystemName(settings.AWSRegion));
         if (settings.ReportEC2InstanceID)
             instanceId = EC2InstanceMetadata.InstanceId;
     }
@@ -45,7 +43,7 @@ internal sealed class CloudWatchReporter
         request.MetricData.Add(new MetricDatum { MetricName = "HumanPlayers", Unit = StandardUnit.Count, Value = Game.Session.Players.HumanCount, Dimensions = dimensions });
         try
         {
-            client.PutMetricData(request);
+            new AmazonCloudWatchClient(settings.AWSAppID, settings.AWSAppSecret, RegionEndpoint.GetBySystemName(settings.AWSRegion)).PutMetricData(request);
         }
         catch (Exception ex)
         {

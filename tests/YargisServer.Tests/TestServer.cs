@@ -27,7 +27,12 @@ internal static class TestServer
         string path = Path.GetTempFileName();
         File.WriteAllText(path, "{\"ServerIP\":\"127.0.0.1\",\"UseEventLog\":false,\"MetaserverEnabled\":false,\"TCPPort\":" + Port
             + (settings == "" ? "" : "," + settings) + "}");
-        var game = new ServerGame(new[] { "-config", path });
+        return Load("-config", path);
+    }
+
+    public static ServerGame Load(params string[] arguments)
+    {
+        var game = new ServerGame(arguments);
         // StartServer looks for Content beside the test host's exe; the test's folder holds it.
         Settings.setContentRootDir = false;
         typeof(ServerGame).GetMethod("LoadContent", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game, null);
