@@ -28,7 +28,7 @@ namespace Amazon.CloudWatch
                 ?? string.Format("https://monitoring.{0}.amazonaws.com/", region.SystemName);
         }
 
-        public PutMetricDataResponse PutMetricData(PutMetricDataRequest request)
+        public void PutMetricData(PutMetricDataRequest request)
         {
             var form = new NameValueCollection
             {
@@ -54,7 +54,6 @@ namespace Amazon.CloudWatch
             {
                 web.UploadValues(endpoint, "POST", form);
             }
-            return new PutMetricDataResponse { HttpStatusCode = HttpStatusCode.OK };
         }
     }
 }
@@ -65,11 +64,6 @@ namespace Amazon.CloudWatch.Model
     {
         public string Namespace { get; set; }
         public List<MetricDatum> MetricData { get; set; } = new List<MetricDatum>();
-    }
-
-    public class PutMetricDataResponse
-    {
-        public HttpStatusCode HttpStatusCode { get; set; }
     }
 
     public class MetricDatum

@@ -15,7 +15,6 @@ namespace XEL
 {
     public static class Xel
     {
-        public static Game Game { get; private set; }
         public static AssetManager Assets { get; private set; }
         public static GUIManager GUI { get; set; }
 
@@ -26,7 +25,6 @@ namespace XEL
 
         public static void Initialize(Game game, IGraphicsDeviceManager graphics, InputManager input, AssetManager assets)
         {
-            Game = game;
             Assets = assets;
         }
 
