@@ -26,7 +26,7 @@ namespace YargisServer
 		public static bool Install(FailEvent failBehavior = FailEvent.Restart, string serviceName = null, string extraArguments = null)
 		{
 			string processPath = Path.Combine(new FileInfo(Application.ExecutablePath).DirectoryName, "YargisServer.exe");
-			string arguments = string.Format("{0} {1}", processPath, extraArguments ?? string.Empty).Trim();
+			string arguments = string.Format("\"{0}\" {1}", processPath, extraArguments ?? string.Empty).Trim();
 			return ServiceInstaller.InstallService(arguments, serviceName ?? DEFAULT_SERVICE_NAME, serviceName ?? DEFAULT_SERVICE_NAME, "Yargis Online Multiplayer Server", failBehavior);
 		}
 

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -152,7 +153,11 @@ namespace XEL.GUI
 
         public static ControlSelector Parse(string path)
         {
-            return new ControlSelector(path.Split(new[] { "->" }, StringSplitOptions.None));
+            string[] segments = path.Split(new[] { "->" }, StringSplitOptions.None);
+            for (int i = 1; i < segments.Length; i++)
+                if (!Regex.IsMatch(segments[i], @"^\w+:\w+\([^()]*\)$"))
+                    throw new FormatException("Malformed selector segment " + segments[i]);
+            return new ControlSelector(segments);
         }
 
         public Control Get(Control root)
@@ -162,9 +167,8 @@ namespace XEL.GUI
             {
                 string segment = segments[i];
                 int open = segment.IndexOf('(');
-                int close = segment.IndexOf(')', open + 1);
                 string function = segment.Substring(segment.IndexOf(':') + 1, open - segment.IndexOf(':') - 1);
-                string argument = close < 0 ? segment.Substring(open + 1) : segment.Substring(open + 1, close - open - 1);
+                string argument = segment.Substring(open + 1, segment.Length - open - 2);
                 current = Find(current, function == "GROUP" ? (Func<Control, string>)(c => c.Group) : c => c.Name, argument)
                     ?? throw new InvalidOperationException("No control matches " + segment);
             }

@@ -55,7 +55,7 @@ public class ProgramTests
         string record = Path.Combine(Folder, "Services", "YargisServer.service");
         Assert.Contains("Installing service... Done.", Run("-headless -nomusic", 0));
         Assert.True(YargisServer.ServiceUtils.IsInstalled());
-        Assert.Contains("CommandLine=" + Path.Combine(Folder, "YargisServer.exe"), File.ReadAllText(record));
+        Assert.Contains("CommandLine=\"" + Path.Combine(Folder, "YargisServer.exe") + "\"", File.ReadAllText(record));
         Assert.Contains("FailAction=RebootOnFail", File.ReadAllText(record));
         Assert.Contains("Failed.", Run("-headless", 1));
 

@@ -194,7 +194,7 @@ sealed class LobbyController
     internal void ReturnToLobby() {
         try
         {
-            var go = XEL.GUI.ControlSelector.Parse("ROOT1->SCREEN:GROUP(" + XEL.GUI.Controls.Button.ACCEPT_BUTTON_GROUP).Get(Global.GUI.Screen);
+            var go = XEL.GUI.ControlSelector.Parse("ROOT1->SCREEN:GROUP(" + XEL.GUI.Controls.Button.ACCEPT_BUTTON_GROUP + ")").Get(Global.GUI.Screen);
             go.Events.Invoke("OnClick", go);
         }
         catch
@@ -207,7 +207,7 @@ sealed class LobbyController
     internal void BeginMatch() {
         try
         {
-            var select = ControlSelector.Parse("ROOT1->SCREEN:NAME(GameSetupScreen)G->CONTROLLIST:NAME(GameSetupScreenContent)->MPSTART:NAME(MPStart)");
+            var select = ControlSelector.Parse("ROOT1->SCREEN:NAME(GameSetupScreen)->CONTROLLIST:NAME(GameSetupScreenContent)->MPSTART:NAME(MPStart)");
             Control go = select.Get(Global.GUI.Screen);
             go.Events.Invoke("OnClick", go);
             Global.Session.OnSessionEnd += delegate
