@@ -144,33 +144,34 @@ namespace XEL.GUI
     /// </summary>
     public class ControlSelector
     {
-        private readonly string[] segments;
+        private readonly Match[] segments;
 
-        private ControlSelector(string[] segments)
+        private ControlSelector(Match[] segments)
         {
             this.segments = segments;
         }
 
         public static ControlSelector Parse(string path)
         {
-            string[] segments = path.Split(new[] { "->" }, StringSplitOptions.None);
-            for (int i = 1; i < segments.Length; i++)
-                if (!Regex.IsMatch(segments[i], @"^\w+:\w+\([^()]*\)$"))
-                    throw new FormatException("Malformed selector segment " + segments[i]);
+            string[] parts = path.Split(new[] { "->" }, StringSplitOptions.None);
+            var segments = new Match[parts.Length - 1];
+            for (int i = 1; i < parts.Length; i++)
+            {
+                segments[i - 1] = Regex.Match(parts[i], @"^\w+:(\w+)\(([^()]*)\)$");
+                if (!segments[i - 1].Success)
+                    throw new FormatException("Malformed selector segment " + parts[i]);
+            }
             return new ControlSelector(segments);
         }
 
         public Control Get(Control root)
         {
             Control current = root ?? throw new ArgumentNullException(nameof(root));
-            for (int i = 1; i < segments.Length; i++)
+            foreach (Match segment in segments)
             {
-                string segment = segments[i];
-                int open = segment.IndexOf('(');
-                string function = segment.Substring(segment.IndexOf(':') + 1, open - segment.IndexOf(':') - 1);
-                string argument = segment.Substring(open + 1, segment.Length - open - 2);
+                string function = segment.Groups[1].Value, argument = segment.Groups[2].Value;
                 current = Find(current, function == "GROUP" ? (Func<Control, string>)(c => c.Group) : c => c.Name, argument)
-                    ?? throw new InvalidOperationException("No control matches " + segment);
+                    ?? throw new InvalidOperationException("No control matches " + segment.Value);
             }
             return current;
         }
