@@ -316,22 +316,3 @@ internal static class IntegrityGuard
         }
     }
 }
-
-[StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-internal static class ListHelpers
-{
-    internal static T GetFirstOrDefault<T>(List<T> list) {
-        var items = list;
-        if (items == null)
-        {
-            throw new ArgumentNullException();
-        }
-
-        if (items.Count <= 0)
-        {
-            return default(T);
-        }
-
-        return items[0];
-    }
-}

@@ -3,6 +3,7 @@ using System.Net;
 using System.Windows.Forms;
 using System.ComponentModel;
 using System.Collections.Generic;
+using System.Linq;
 using PlazSharp.Serialization;
 using PlazSharp;
 using Yargis;
@@ -526,7 +527,7 @@ namespace YargisServer
 			if (basic == null && mp == null)
 			{
 				// We don't know built-in levels. Use the first known level.
-				var lvl = ListHelpers.GetFirstOrDefault<CachedLoadableFile>(LevelRotationEntry.LevelCache.Levels);
+				var lvl = LevelRotationEntry.LevelCache.Levels.FirstOrDefault();
 				if (lvl != null)
 					this.LevelRotation.Add(LevelRotationEntry.FromLoadableFile(lvl));
 			}
