@@ -31,8 +31,7 @@ namespace YargisServer
 
         public static LevelRotationEntry FromLevelName(string name)
         {
-            string nameLocal = name;
-            var file = LevelCache.Levels.FirstOrDefault(x => x.DisplayName == nameLocal);
+            var file = LevelCache.Levels.FirstOrDefault(x => x.DisplayName == name);
 
             if (file == null)
                 return null;

@@ -152,9 +152,9 @@ internal static class Program
         Console.WriteLine(@"Enter ""h,"" q or z for level select");
         Console.ResetColor();
 
-        var qServ = new GameService(null);
-        qServ.StartGameThread(args);
-        while (qServ.IsRunning())
+        var service = new GameService(null);
+        service.StartGameThread(args);
+        while (service.IsRunning())
         {
             switch (Console.ReadKey(intercept: true).KeyChar)
             {
@@ -174,7 +174,7 @@ internal static class Program
                     break;
                 case 'q':
                     Console.WriteLine(Text.Exit);
-                    qServ.StopGameThread();
+                    service.StopGameThread();
                     break;
                 case 'z':
                     try
@@ -208,7 +208,7 @@ internal static class Program
                     }
                     catch
                     {
-                        Console.WriteLine(Text.GetActiveClientsFailed);
+                        Console.WriteLine(Text.ReadServerStateFailed);
                     }
                     break;
                 case 'i':
@@ -219,7 +219,7 @@ internal static class Program
                         server.TCPServ.ForEachClient(v => Console.WriteLine(@"{0}<{1}>", v.Value.Username, v.Value.IP));
                         Console.WriteLine(@"Currently hosting {0}/{1} direct players and a total of {2}/{3} players.", server.TCPServ.GetActiveClientCount(),
                                                                                                                        server.UDPServ.GetActiveClientCount(),
-                                                                                                                       Global.Network.Server.TCPServ.GetClientCount(),
+                                                                                                                       server.TCPServ.GetClientCount(),
                                                                                                                        server.UDPServ.GetClientCount());
                         Console.WriteLine(@"UdpSync(sec): {0}", 1000f / Yargis.Global.Network.ShipSyncDelayMs);
                         Console.WriteLine(@"Dropped Packets: {0}, Avg UDP age: {1}ms, Dropped serial packets: {2}", server.DroppedPackets, server.AvgUDPAgeMs, server.DroppedSerialPackets);
@@ -227,7 +227,7 @@ internal static class Program
                     }
                     catch
                     {
-                        Console.WriteLine(Text.GetActiveClientsFailed);
+                        Console.WriteLine(Text.ReadServerStateFailed);
                     }
                     break;
                 case 'l':
@@ -241,7 +241,7 @@ internal static class Program
                     }
                     catch
                     {
-                        Console.WriteLine(Text.GetActiveClientsFailed);
+                        Console.WriteLine(Text.ReadServerStateFailed);
                     }
                     break;
                 case 'u':
@@ -251,8 +251,8 @@ internal static class Program
                     try
                     {
                         Console.Write(@"Input username: ");
-                        String username = Console.ReadLine();
-                        if (!String.IsNullOrWhiteSpace(username)) LobbyController.AdminChangeLevel(username);
+                        String levelName = Console.ReadLine();
+                        if (!String.IsNullOrWhiteSpace(levelName)) LobbyController.AdminChangeLevel(levelName);
                     }
                     catch
                     {
@@ -262,21 +262,21 @@ internal static class Program
                 case 'j':
                     try
                     {
-                        qServ.Game.Lobby.BeginMatch();
+                        service.Game.Lobby.BeginMatch();
                     }
                     catch
                     {
-                        Console.WriteLine(Text.PauseServerTransmissionFailed);
+                        Console.WriteLine(Text.BeginMatchFailed);
                     }
                     break;
                 case 'a':
                     try
                     {
-                        qServ.Game.Lobby.ReturnToLobby();
+                        service.Game.Lobby.ReturnToLobby();
                     }
                     catch
                     {
-                        Console.WriteLine(Text.ResumeServerTransmissionFailed);
+                        Console.WriteLine(Text.ReturnToLobbyFailed);
                     }
                     break;
                 case 'm':

@@ -19,7 +19,7 @@ internal static class Text
     public const string Help_navigation12 = "Other keys are ignored.";
 
     public const string Exit = "Stopping the server...";
-    public const string GetActiveClientsFailed = "Could not read the server's state.";
-    public const string PauseServerTransmissionFailed = "Could not begin the match.";
-    public const string ResumeServerTransmissionFailed = "Could not return to the lobby.";
+    public const string ReadServerStateFailed = "Could not read the server's state.";
+    public const string BeginMatchFailed = "Could not begin the match.";
+    public const string ReturnToLobbyFailed = "Could not return to the lobby.";
 }
